@@ -266,7 +266,7 @@ public class RuleTests : HostTest
         public string description = "Grab things";
         public string note = "plain";
         public string itemAssetName = "old";
-        public string promptName;
+        public string promptName = null;
     }
 
     [Fact]
