@@ -5,10 +5,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using ExitGames.Client.Photon;
 using LIDAR;
 using Photon.Pun;
-using REPOLib.Modules;
 using UnityEngine;
 
 public static class Host

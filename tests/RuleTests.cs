@@ -33,9 +33,9 @@ public class RuleTests : HostTest
         SetField("_energy", 90f);
         Lidar.ApplyUpgradeLevel("LIDAR Stamina", 1);
         Assert.Equal(115f, Field<float>("_energy"));
-        SetField("_energy", 120f);
+        SetField("_energy", 140f);
         Lidar.ApplyUpgradeLevel("LIDAR Stamina", 2);
-        Assert.Equal(145f, Field<float>("_energy"));
+        Assert.Equal(150f, Field<float>("_energy"));
 
         Lidar.ApplyUpgradeLevel("LIDAR Stamina", 0);
         Assert.Equal(100f, Field<float>("_energy"));

@@ -151,9 +151,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random _rng = new System.Random(0);
-
-        public static void InitState(int seed) => _rng = new System.Random(seed);
+        private static readonly System.Random _rng = new System.Random(0);
 
         public static float Range(float min, float max) => min + (float)_rng.NextDouble() * (max - min);
 

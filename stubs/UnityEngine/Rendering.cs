@@ -134,14 +134,9 @@ namespace UnityEngine
         private Array _data;
 
         public int count { get; }
-        public int stride { get; }
         public bool released { get; private set; }
 
-        public ComputeBuffer(int count, int stride)
-        {
-            this.count = count;
-            this.stride = stride;
-        }
+        public ComputeBuffer(int count, int stride) => this.count = count;
 
         public void SetData(Array data) => SetData(data, 0, 0, data.Length);
 
