@@ -164,6 +164,15 @@ public static class Host
         .SelectMany(b => b.commands).Select(c => c.material).FirstOrDefault(m => m != null && m.properties.ContainsKey("_PointsBuffer"))
         ?.properties["_PointsBuffer"] as ComputeBuffer;
 
+    /// <summary>Every slot of the points buffer, read back.</summary>
+    public static LidarPoint[] Points()
+    {
+        ComputeBuffer buffer = PointsBuffer();
+        var points = new LidarPoint[buffer.count];
+        buffer.GetData(points);
+        return points;
+    }
+
     public static string Run(string line)
     {
         string[] a = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

@@ -14,8 +14,7 @@ public static class Status
 
     public static string Dots()
     {
-        var points = new LidarPoint[Host.PointsBuffer().count];
-        Host.PointsBuffer().GetData(points);
+        LidarPoint[] points = Host.Points();
         float lifetime = LidarController.Instance.Upgrades.PointLifetime;
         var alive = points.Where(p => p.Color.a > 0f && Time.time - p.SpawnTime < lifetime).ToList();
         if (alive.Count == 0)
@@ -32,15 +31,19 @@ public static class Status
         c == LidarConfig.InteractiveColor.Value ? "interactive" :
         LidarController.Instance.Upgrades.ColorModule ? "wall" : "mono";
 
-    /// <summary>The bar's fill is the 8 px high texture; markers are frames of four orange textures.</summary>
+    /// <summary>The energy bar's fill: the 8 px high texture, when the bar is shown.</summary>
+    public static GUI.Draw? BarFill() => GUI.draws.Where(d => d.text == null && d.rect.height == 8f).Cast<GUI.Draw?>().FirstOrDefault();
+
+    /// <summary>Extraction markers: frames of four orange textures each.</summary>
+    public static int Markers() => GUI.draws.Count(d => d.text == null && d.color.r == 1f && d.color.g == 0.56f) / 4;
+
     public static string Hud()
     {
-        var fill = GUI.draws.Where(d => d.text == null && d.rect.height == 8f).ToList();
-        string bar = fill.Count == 0 ? "hidden" : $"{fill[0].rect.width:F0}/188 px" +
-            (fill[0].color.g < LidarConfig.StaminaBarColor.Value.g ? " (overheated)" : "");
+        GUI.Draw? fill = BarFill();
+        string bar = fill == null ? "hidden" : $"{fill.Value.rect.width:F0}/188 px" +
+            (fill.Value.color.g < LidarConfig.StaminaBarColor.Value.g ? " (overheated)" : "");
         string cart = GUI.draws.LastOrDefault(d => d.text != null).text ?? "none";
-        int markers = GUI.draws.Count(d => d.text == null && d.color.r == 1f && d.color.g == 0.56f) / 4;
-        return $"hud: energy bar {bar}, cart {cart}, extraction markers {markers}\n";
+        return $"hud: energy bar {bar}, cart {cart}, extraction markers {Markers()}\n";
     }
 
     public static string CameraState()

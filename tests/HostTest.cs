@@ -55,19 +55,14 @@ public abstract class HostTest : IDisposable
             Assert.DoesNotContain("commands:", Host.Run(line));
     }
 
-    protected static LidarPoint[] Buffer()
-    {
-        var points = new LidarPoint[150000];
-        Host.PointsBuffer().GetData(points);
-        return points;
-    }
+    protected static LidarPoint[] Buffer() => Host.Points();
 
     /// <summary>The scan dots: written slots of the ring, before the held object's 64 tail slots.</summary>
     protected static LidarPoint[] Dots() => Buffer().Take(150000 - 64).Where(p => p.Color.a > 0f).ToArray();
 
-    protected static float BarWidth() => GUI.draws.Where(d => d.text == null && d.rect.height == 8f).Select(d => d.rect.width).DefaultIfEmpty(-1f).First();
+    protected static float BarWidth() => Status.BarFill()?.rect.width ?? -1f;
 
-    protected static int Markers() => GUI.draws.Count(d => d.text == null && d.color.r == 1f && d.color.g == 0.56f) / 4;
+    protected static int Markers() => Status.Markers();
 
     protected static T Field<T>(string name) => (T)AccessTools.Field(typeof(LidarController), name).GetValue(Lidar);
     protected static void SetField(string name, object value) => AccessTools.Field(typeof(LidarController), name).SetValue(Lidar, value);

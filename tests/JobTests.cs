@@ -109,7 +109,7 @@ public class JobTests : HostTest
         SetField("_energy", 0.55f);
         Run("hold V 1");
 
-        GUI.Draw fill = GUI.draws.First(d => d.text == null && d.rect.height == 8f);
+        GUI.Draw fill = Status.BarFill().Value;
         Assert.Equal(0f, fill.rect.width);
         Assert.Equal(LidarConfig.StaminaBarColor.Value.g * 0.45f, fill.color.g, 0.001f);
         var plays = Lidar.GetComponent<AudioSource>().plays;
