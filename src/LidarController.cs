@@ -1293,12 +1293,13 @@ public class LidarController : MonoBehaviour, IOnEventCallback
         }
         else
         {
+            if (_blackoutEnabled)
+                RenderSettings.fog = _origFogEnabled;
             _blackoutEnabled = false;
             _attachedCam.ResetReplacementShader();
             _attachedCam.renderingPath = _origRenderingPath;
             _attachedCam.clearFlags = _origClearFlags;
             _attachedCam.backgroundColor = _origBgColor;
-            RenderSettings.fog = _origFogEnabled;
             _overlayCmd.Clear();
             RestoreHiddenCarpets();
         }

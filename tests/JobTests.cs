@@ -268,6 +268,11 @@ public class JobTests : HostTest
     [Fact]
     public void DestroyingThePluginRestoresTheCameraAndReleasesItsBuffers()
     {
+        // Outside a level the blackout was never on: the game's fog stays as it was.
+        Start();
+        Object.Destroy(Lidar.gameObject);
+        Assert.True(RenderSettings.fog);
+
         Start();
         Run("level on");
         ComputeBuffer points = Host.PointsBuffer();
