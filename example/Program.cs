@@ -202,8 +202,7 @@ public static class Host
                     PhotonNetwork.InRoom = a[1] == "on";
                     return "";
                 case "remote" when a.Length == 8 && (a[1] == "burst" || a[1] == "cone"):
-                    float[] data = { Number(a[2]), Number(a[3]), Number(a[4]), 0f, 0f, 0f, 1f, 12f, Number(a[5]), Number(a[6]), Number(a[7]), a[1] == "burst" ? 1f : 0f };
-                    PhotonNetwork.ReceiveFromOther(173, data);
+                    Remote(new Vector3(Number(a[2]), Number(a[3]), Number(a[4])), Number(a[5]), Number(a[6]), Number(a[7]), a[1] == "burst", 12f);
                     return "";
                 case "shop" when a.Length == 1:
                     return OpenShop();
@@ -217,6 +216,10 @@ public static class Host
         catch (ArgumentException) { }
         return Usage + "\n";
     }
+
+    /// <summary>A scan event from another player, aimed forward along +z, as the plug-in sends it.</summary>
+    public static void Remote(Vector3 origin, float rays, float distance, float seed, bool burst, float spread) =>
+        PhotonNetwork.ReceiveFromOther(173, new[] { origin.x, origin.y, origin.z, 0f, 0f, 0f, 1f, spread, rays, distance, seed, burst ? 1f : 0f });
 
     private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
     private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

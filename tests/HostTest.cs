@@ -58,7 +58,9 @@ public abstract class HostTest : IDisposable
     protected static LidarPoint[] Buffer() => Host.Points();
 
     /// <summary>The scan dots: written slots of the ring, before the held object's 64 tail slots.</summary>
-    protected static LidarPoint[] Dots() => Buffer().Take(150000 - 64).Where(p => p.Color.a > 0f).ToArray();
+    protected const int RingSlots = 150000 - 64;
+
+    protected static LidarPoint[] Dots() => Buffer().Take(RingSlots).Where(p => p.Color.a > 0f).ToArray();
 
     protected static float BarWidth() => Status.BarFill()?.rect.width ?? -1f;
 
@@ -69,5 +71,5 @@ public abstract class HostTest : IDisposable
 
     /// <summary>A scan from another player: a cone with no spread is one direction, forward along +z.</summary>
     protected static void Remote(Vector3 origin, float rays, float distance, bool burst = false, float spread = 0f) =>
-        PhotonNetwork.ReceiveFromOther(173, new[] { origin.x, origin.y, origin.z, 0f, 0f, 0f, 1f, spread, rays, distance, 7f, burst ? 1f : 0f });
+        Host.Remote(origin, rays, distance, 7f, burst, spread);
 }

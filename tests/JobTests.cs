@@ -167,16 +167,16 @@ public class JobTests : HostTest
         Run("level on\ngrab valuable vase\nframes 1");
 
         Transform vase = PhysGrabber.instance.grabbedPhysGrabObject.transform;
-        LidarPoint[] held = Buffer().Skip(150000 - 64).Where(p => p.Color.a > 0f).ToArray();
+        LidarPoint[] held = Buffer().Skip(RingSlots).Where(p => p.Color.a > 0f).ToArray();
         Assert.InRange(held.Length, 8, 28);
         Assert.All(held, p => Assert.True(Vector3.Distance(p.Position, vase.position) < 0.6f));
 
         Run("turn 90 0\nframes 1");
         Assert.True(vase.position.x > 3f);
-        Assert.All(Buffer().Skip(150000 - 64).Where(p => p.Color.a > 0f), p => Assert.True(Vector3.Distance(p.Position, vase.position) < 0.6f));
+        Assert.All(Buffer().Skip(RingSlots).Where(p => p.Color.a > 0f), p => Assert.True(Vector3.Distance(p.Position, vase.position) < 0.6f));
 
         Run("grab none\nframes 1");
-        Assert.All(Buffer().Skip(150000 - 64), p => Assert.Equal(0f, p.Color.a));
+        Assert.All(Buffer().Skip(RingSlots), p => Assert.Equal(0f, p.Color.a));
     }
 
     [Fact]

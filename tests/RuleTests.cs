@@ -87,16 +87,15 @@ public class RuleTests : HostTest
     {
         Start();
         Run("level on");
-        const int limit = 150000 - 64;
-        SetField("_writeIndex", limit - 10);
+        SetField("_writeIndex", RingSlots - 10);
         Remote(new Vector3(0f, 1.6f, 0f), 30, 13);
 
         LidarPoint[] buffer = Buffer();
-        Assert.All(buffer.Skip(limit - 10).Take(10).Concat(buffer.Take(20)), p => Assert.True(p.Color.a > 0f));
-        Assert.All(buffer.Skip(limit), p => Assert.Equal(0f, p.Color.a));
+        Assert.All(buffer.Skip(RingSlots - 10).Take(10).Concat(buffer.Take(20)), p => Assert.True(p.Color.a > 0f));
+        Assert.All(buffer.Skip(RingSlots), p => Assert.Equal(0f, p.Color.a));
         Assert.Equal(20, Field<int>("_writeIndex"));
 
-        SetField("_writeIndex", limit - 30);
+        SetField("_writeIndex", RingSlots - 30);
         Remote(new Vector3(0f, 1.6f, 0f), 30, 13);
         Assert.Equal(0, Field<int>("_writeIndex"));
     }
