@@ -63,6 +63,8 @@ public static class LidarConfig
         StreamKey = cfg.Bind("Keybinds", "StreamScanKey", KeyCode.V, "Hold to emit LIDAR beam.");
         BurstKey = cfg.Bind("Keybinds", "BurstScanKey", KeyCode.F, "Press for 360-degree LIDAR pulse.");
         ClearPointsKey = cfg.Bind("Keybinds", "ClearPointsKey", KeyCode.Backspace, "Clear all active points.");
+        ToggleBlackoutKey = cfg.Bind("Keybinds", "ToggleBlackoutKey", KeyCode.None, "Toggle the blackout.");
+        PreviewUpgradesKey = cfg.Bind("Keybinds", "PreviewUpgradesKey", KeyCode.None, "Preview the L.I.D.A.R. upgrades.");
 
         EnableShopUpgrades = cfg.Bind("ShopUpgrades", "EnableShopUpgrades", true, "Add the 5 L.I.D.A.R. upgrade boxes to the in-game shop.");
         // The entry clamps out-of-range multipliers to 0.2 to 5.

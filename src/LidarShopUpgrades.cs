@@ -206,9 +206,10 @@ namespace LIDAR
                     break;
                 }
             }
-            // 2) Fallback: if the held object is one of our upgrade items, take its name
-            //    from the grabbed PhysGrabObject.
-            if (customName == null)
+            // 2) Fallback: when no ItemAttributes argument was passed and the held object is one
+            //    of our upgrade items, take its name from the grabbed PhysGrabObject.
+            bool fromHeld = customName == null && !Array.Exists(__args, a => a is ItemAttributes);
+            if (fromHeld)
                 customName = GetCurrentlyHeldLidarDisplayName();
             // Nothing is changed unless an argument or the held object belongs to one of these
             // upgrades.
@@ -223,7 +224,8 @@ namespace LIDAR
                 if (ps[i].ParameterType != typeof(string)) continue;
                 string current = __args[i] as string;
                 string paramName = ps[i].Name ?? "";
-                // Always override these well-known UI text parameter names (they mean "the item name"):
+                // These well-known UI text parameter names mean "the item name" when the name came
+                // from an ItemAttributes argument:
                 bool looksLikeItemNameParam = paramName.IndexOf("name", StringComparison.OrdinalIgnoreCase) >= 0
                     || paramName.IndexOf("message", StringComparison.OrdinalIgnoreCase) >= 0
                     || paramName.IndexOf("text", StringComparison.OrdinalIgnoreCase) >= 0
@@ -233,9 +235,9 @@ namespace LIDAR
                         || current.IndexOf("grab", StringComparison.OrdinalIgnoreCase) >= 0
                         || current.IndexOf("сил", StringComparison.OrdinalIgnoreCase) >= 0);
                 // A string argument is replaced when it holds a template marker, or when its
-                // parameter name contains name/message/text/info and it is non-empty. Null or
-                // empty strings are never replaced.
-                if (hasAssetName || (looksLikeItemNameParam && !string.IsNullOrEmpty(current)))
+                // parameter name contains name/message/text/info, it is non-empty and the name
+                // did not come from the held object. Null or empty strings are never replaced.
+                if (hasAssetName || (!fromHeld && looksLikeItemNameParam && !string.IsNullOrEmpty(current)))
                 {
                     __args[i] = customName;
                 }

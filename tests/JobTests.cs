@@ -17,6 +17,7 @@ public class JobTests : HostTest
 
         Assert.NotNull(Lidar);
         Assert.Equal(KeyCode.V, LidarConfig.StreamKey.Value);
+        Assert.All(new[] { LidarConfig.ToggleBlackoutKey, LidarConfig.PreviewUpgradesKey }, k => Assert.Equal(KeyCode.None, k.Value));
         Assert.True(File.Exists(Path.Combine(ConfigFolder, "lidar.scanner.cfg")));
         Assert.Equal("LidarPoints", Plugin.PointsShader.name);
         var patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(ShopManager), "ShopInitialize"));
