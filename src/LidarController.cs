@@ -105,7 +105,7 @@ public class LidarController : MonoBehaviour, IOnEventCallback
             if (field != null && (field.FieldType == typeof(int) || field.FieldType == typeof(float)))
                 return field;
         }
-        FieldInfo[] all = typeof(PhysGrabCart).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+        FieldInfo[] all = typeof(PhysGrabCart).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         foreach (FieldInfo f in all)
         {
             if ((f.FieldType == typeof(int) || f.FieldType == typeof(float))
@@ -117,7 +117,7 @@ public class LidarController : MonoBehaviour, IOnEventCallback
 
     private static FieldInfo FindCartInCartField()
     {
-        FieldInfo[] all = typeof(PhysGrabCart).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+        FieldInfo[] all = typeof(PhysGrabCart).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         foreach (FieldInfo f in all)
         {
             if (f.Name.IndexOf("inCart", StringComparison.OrdinalIgnoreCase) >= 0
@@ -301,7 +301,7 @@ public class LidarController : MonoBehaviour, IOnEventCallback
 
         if (_grabbedObjField == null)
         {
-            foreach (FieldInfo field in grabberType.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+            foreach (FieldInfo field in grabberType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
             {
                 if (field.FieldType == typeof(PhysGrabObject))
                 {
@@ -398,7 +398,7 @@ public class LidarController : MonoBehaviour, IOnEventCallback
             ExtractionVisualCache cache = new ExtractionVisualCache { Point = point };
 
             // Prefer the named switch/button child on ExtractionPoint.
-            foreach (FieldInfo field in typeof(ExtractionPoint).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+            foreach (FieldInfo field in typeof(ExtractionPoint).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 if (field.Name.IndexOf("button", StringComparison.OrdinalIgnoreCase) < 0)
                     continue;
@@ -574,7 +574,7 @@ public class LidarController : MonoBehaviour, IOnEventCallback
             if (c == null || c.GetType().Name.IndexOf("TextMeshPro", StringComparison.OrdinalIgnoreCase) < 0)
                 continue;
 
-            System.Reflection.PropertyInfo textProp = c.GetType().GetProperty("text", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            PropertyInfo textProp = c.GetType().GetProperty("text", BindingFlags.Public | BindingFlags.Instance);
             string value = textProp?.GetValue(c) as string;
             if (!string.IsNullOrWhiteSpace(value))
                 return value.Trim();

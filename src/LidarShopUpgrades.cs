@@ -689,7 +689,7 @@ namespace LIDAR
                 // Builds an empty reference: string fields become "", reference fields become
                 // null, and value-type fields stay default. If the type has no parameterless
                 // constructor, the exception is caught and the field is set to null below.
-                object zero = System.Activator.CreateInstance(f.FieldType);
+                object zero = Activator.CreateInstance(f.FieldType);
                 if (zero != null)
                 {
                     // Clear all string path fields so nothing points at the template object
@@ -799,7 +799,7 @@ namespace LIDAR
             if (_inspectedFirstBox || _log == null) return;
             _inspectedFirstBox = true;
 
-            var sb = new System.Collections.Generic.List<string>();
+            var sb = new List<string>();
             if (attrs != null)
             {
                 CollectFieldSummary("Attrs", attrs, sb);
@@ -823,7 +823,7 @@ namespace LIDAR
             _log.LogInfo("L.I.D.A.R. [InspectBox]: " + string.Join(" | ", sb));
         }
 
-        private static void CollectFieldSummary(string prefix, object obj, System.Collections.Generic.List<string> parts)
+        private static void CollectFieldSummary(string prefix, object obj, List<string> parts)
         {
             foreach (FieldInfo f in obj.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance))
             {
