@@ -80,9 +80,9 @@ namespace LIDAR
 
             // Attempt 1: vanilla upgrades already loaded as resources
             var template = FindTemplateFromResources();
-            if (template.Item1 != null && template.Item2 != null)
+            if (template.Item != null && template.Prefab != null)
             {
-                RegisterAllWithTemplate(template.Item1, template.Item2, "Resources/Awake");
+                RegisterAllWithTemplate(template.Item, template.Prefab, "Resources/Awake");
                 // Registration from Resources ends Init. The warning below is logged only when no
                 // template was found.
                 return;
@@ -253,7 +253,7 @@ namespace LIDAR
             if (GrabberBoolField != null && GrabberBoolField.GetValue(grabber) is bool grabbed && !grabbed)
                 return null;
             var obj = GrabberObjField.GetValue(grabber) as PhysGrabObject;
-            if (obj == null || obj == null) return null;
+            if (obj == null) return null;
 
             if (obj.TryGetComponent(out LidarUpgradeItemHandler handler) && !string.IsNullOrEmpty(handler.displayName))
                 return handler.displayName;
@@ -356,8 +356,8 @@ namespace LIDAR
             if (!IsRegistered)
             {
                 var template = FindTemplateFromDictionary(StatsManager.instance.itemDictionary);
-                if (template.Item1 != null && template.Item2 != null)
-                    RegisterAllWithTemplate(template.Item1, template.Item2, "StatsManager");
+                if (template.Item != null && template.Prefab != null)
+                    RegisterAllWithTemplate(template.Item, template.Prefab, "StatsManager");
             }
 
             // This flag limits only this call. The shop-initialize prefix runs
@@ -406,7 +406,7 @@ namespace LIDAR
                 dict[key] = 0;
         }
 
-        private static (Item, GameObject) FindTemplateFromResources()
+        private static (Item Item, GameObject Prefab) FindTemplateFromResources()
         {
             // Order matters: the first preferred path that loads with an ItemAttributes and Item
             // wins. After that come any upgrade-typed or "Upgrade"-named item under "items", and
@@ -452,7 +452,7 @@ namespace LIDAR
             return (null, null);
         }
 
-        private static (Item, GameObject) FindTemplateFromDictionary(Dictionary<string, Item> dict)
+        private static (Item Item, GameObject Prefab) FindTemplateFromDictionary(Dictionary<string, Item> dict)
         {
             // The same preferred template as the first Resources path, looked up by dictionary
             // key.
@@ -655,10 +655,9 @@ namespace LIDAR
                 newItem.prefab = prefabRef;
             }
 
-            var capturedId = def.Id;
             // The same callback serves both REPOLib hooks. Only the local player's avatar applies
             // the level; other avatars are ignored on this client.
-            Action<PlayerAvatar, int> onLevel = (avatar, level) => OnUpgradeLevelChanged(capturedId, avatar, level);
+            Action<PlayerAvatar, int> onLevel = (avatar, level) => OnUpgradeLevelChanged(def.Id, avatar, level);
             var regResult = Upgrades.RegisterUpgrade(def.Id, newItem, onLevel, onLevel);
             if (regResult == null)
             {
@@ -799,14 +798,14 @@ namespace LIDAR
             if (_inspectedFirstBox || _log == null) return;
             _inspectedFirstBox = true;
 
-            var sb = new List<string>();
+            var parts = new List<string>();
             if (attrs != null)
             {
-                CollectFieldSummary("Attrs", attrs, sb);
+                CollectFieldSummary("Attrs", attrs, parts);
             }
             if (attrs?.item != null)
             {
-                CollectFieldSummary("Item", attrs.item, sb);
+                CollectFieldSummary("Item", attrs.item, parts);
             }
             foreach (Component c in box.GetComponentsInChildren<Component>(true))
             {
@@ -817,10 +816,10 @@ namespace LIDAR
                 {
                     // Reads a public "text" property by reflection; components without one log ''.
                     string t = c.GetType().GetProperty("text", BindingFlags.Public | BindingFlags.Instance)?.GetValue(c)?.ToString() ?? "";
-                    sb.Add($"Comp({c.gameObject.name}:{cname}='{t}')");
+                    parts.Add($"Comp({c.gameObject.name}:{cname}='{t}')");
                 }
             }
-            _log.LogInfo("L.I.D.A.R. [InspectBox]: " + string.Join(" | ", sb));
+            _log.LogInfo("L.I.D.A.R. [InspectBox]: " + string.Join(" | ", parts));
         }
 
         private static void CollectFieldSummary(string prefix, object obj, List<string> parts)
